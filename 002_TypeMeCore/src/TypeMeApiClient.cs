@@ -18,11 +18,14 @@ public sealed class TypeMeApiClient
     private readonly HttpClient _http;
 
     /// <param name="apiBase">Base URL of the API server.</param>
-    public TypeMeApiClient(Uri apiBase, bool allowUntrustedTls = false)
+    /// <param name="userAgent">Sent as the User-Agent of every request when set.</param>
+    public TypeMeApiClient(Uri apiBase, bool allowUntrustedTls = false, string? userAgent = null)
     {
         var handler = new HttpClientHandler();
+        if (allowUntrustedTls) handler.ServerCertificateCustomValidationCallback = HttpClientHandler.DangerousAcceptAnyServerCertificateValidator;
         _http = new HttpClient(handler);
         _http.BaseAddress = apiBase;
+        if (!string.IsNullOrEmpty(userAgent)) _http.DefaultRequestHeaders.TryAddWithoutValidation("User-Agent", userAgent);
     }
 
     public async Task<LoginResult> LoginAsync(string login, string password, CancellationToken ct = default)

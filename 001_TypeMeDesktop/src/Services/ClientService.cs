@@ -26,6 +26,7 @@ public sealed class ClientService
 
     private readonly bool _useTls;
     private readonly bool _allowUntrustedTls;
+    private readonly string? _userAgent;
     /// <summary>
     /// ConnectRealtime cancels and replaces it, and shutdown cancels it; its token stops a running
     /// reconnect loop, and a null or cancelled source keeps StartReconnectLoop from starting one.
@@ -49,10 +50,11 @@ public sealed class ClientService
     public TmStatus Status { get; private set; } = TmStatus.Online;
     public ObservableCollection<Contact> Contacts { get; } = new();
 
-    public ClientService(bool useTls = true, bool allowUntrustedTls = false)
+    public ClientService(bool useTls = true, bool allowUntrustedTls = false, string? userAgent = null)
     {
         _useTls = useTls;
         _allowUntrustedTls = allowUntrustedTls;
+        _userAgent = userAgent;
         // Both clients exist from construction against the default host, so they are never null
         // before login; LoginAsync and TryResumeAsync replace them.
         Api = BuildApi(DefaultHost);
@@ -60,7 +62,7 @@ public sealed class ClientService
     }
 
     private TypeMeApiClient BuildApi(string host) =>
-        new(new Uri($"{(_useTls ? "https" : "http")}://{host}:{DefaultApiPort}"), _allowUntrustedTls);
+        new(new Uri($"{(_useTls ? "https" : "http")}://{host}:{DefaultApiPort}"), _allowUntrustedTls, _userAgent);
 
     /// <summary>
     /// Every connection built here gets the same handlers, so the reconnect loop can build a fresh
@@ -149,8 +151,8 @@ public sealed class ClientService
     }
 
     /// <summary>Points the clients at the given server, authenticates, connects
-    /// the realtime channel and stores the session for later resuming.</summary>
-    public async Task LoginAsync(string server, string login, string password)
+    /// the realtime channel and, when storeTicket is set, stores the session for later resuming.</summary>
+    public async Task LoginAsync(string server, string login, string password, bool storeTicket = true)
     {
         // The clients are rebuilt before authenticating, so both the REST call and the realtime
         // channel target the chosen server.
@@ -163,7 +165,7 @@ public sealed class ClientService
         var result = await Api.LoginAsync(login, password);
         ApplyLogin(result, server);
         await ConnectRealtime();
-        Sessions.Save(new SessionStore.StoredSession(result.Tmn, result.Nick, result.Token, server, result.Premium));
+        if (storeTicket) Sessions.Save(new SessionStore.StoredSession(result.Tmn, result.Nick, result.Token, server, result.Premium));
     }
 
     private void ApplyLogin(LoginResult result, string server)
@@ -224,7 +226,7 @@ public sealed class ClientService
             int delayMs = 1000;
             while (!ct.IsCancellationRequested)
             {
-                ConnectionStateChanged?.Invoke("Verbinde…");
+                Ui(() => ConnectionStateChanged?.Invoke("Verbinde…"));
                 try
                 {
                     await Task.Delay(delayMs, ct);
@@ -273,7 +275,7 @@ public sealed class ClientService
     {
         await Connection.SendMessageAsync(to, text, style);
         // the server doesn't send own messages back, so record them locally
-        AppendHistory(to, new ChatMessage(Tmn, Nick, text, style, DateTime.Now), outgoingTo: to);
+        AppendHistory(to, new ChatMessage(Tmn, Nick, text, style, DateTime.Now, false), outgoingTo: to);
     }
 
     // === Local message history ===

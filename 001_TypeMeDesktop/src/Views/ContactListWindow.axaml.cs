@@ -130,11 +130,11 @@ public partial class ContactListWindow : Window
     {
         // The order must match the map in OnStatusChanged, because the selected index is what gets
         // translated back to a status.
-        var values = new[] { TmStatus.Open, TmStatus.Chat, TmStatus.Away,
-                             TmStatus.ExtendedAway, TmStatus.Occupied, TmStatus.DoNotDisturb,
+        var values = new[] { TmStatus.Online, TmStatus.FreeChat, TmStatus.Away,
+                             TmStatus.NA, TmStatus.Occupied, TmStatus.Dnd,
                              TmStatus.Invisible };
         StatusBox.ItemsSource = values.Select(s => s.DisplayName()).ToList();
-        // Selecting Open fires SelectionChanged, which OnStatusChanged ignores while _statusInit
+        // Selecting Online fires SelectionChanged, which OnStatusChanged ignores while _statusInit
         // is still false.
         StatusBox.SelectedIndex = 0;
         _statusInit = true;
@@ -184,11 +184,11 @@ public partial class ContactListWindow : Window
             Nick: c.Nick,
             Flower: !c.Authorized ? "⏳" : _birthdayToday.Contains(c.Tmn) ? "🎂" : online ? "✽" : "✾",
             FlowerColor: online ? "#2FAE4E" : "#E0332E",
-            NickColor: !online ? "#8A8F9E" : (c.Status is TmStatus.Away or TmStatus.ExtendedAway or TmStatus.DoNotDisturb or TmStatus.Occupied) ? "#B06000" : "#122A80",
+            NickColor: !online ? "#8A8F9E" : (c.Status is TmStatus.Away or TmStatus.NA or TmStatus.Dnd or TmStatus.Occupied) ? "#B06000" : "#122A80",
             NickWeight: online ? "Bold" : "Normal",
             StatusHint: !c.Authorized ? "(ausstehend)" :
-                        c.Status is TmStatus.Away or TmStatus.ExtendedAway ? "(away)" :
-                        c.Status == TmStatus.DoNotDisturb ? "(dnd)" :
+                        c.Status is TmStatus.Away or TmStatus.NA ? "(away)" :
+                        c.Status == TmStatus.Dnd ? "(dnd)" :
                         c.Status == TmStatus.Occupied ? "(beschäftigt)" : "",
             Status: c.Status);
     }
@@ -370,8 +370,8 @@ public partial class ContactListWindow : Window
     private async void OnStatusChanged(object? sender, SelectionChangedEventArgs e)
     {
         if (!_statusInit) return;
-        var map = new[] { TmStatus.Open, TmStatus.Chat, TmStatus.Away,
-                          TmStatus.ExtendedAway, TmStatus.Occupied, TmStatus.DoNotDisturb,
+        var map = new[] { TmStatus.Online, TmStatus.FreeChat, TmStatus.Away,
+                          TmStatus.NA, TmStatus.Occupied, TmStatus.Dnd,
                           TmStatus.Invisible };
         var idx = StatusBox.SelectedIndex;
         // Guards against index -1 when the box has no selection.

@@ -17,7 +17,13 @@ public partial class LoginWindow : Window
     private async void OnOpened(object? sender, EventArgs e)
     {
         // Auto-login, wie der Android-Client
-        if (!TypeMe.Desktop.Services.AutoLogin.TryLoad(out var s)) return;
+        if (!TypeMe.Desktop.Services.AutoLogin.TryLoad(out var s))
+        {
+            // Ohne Auto-Login die gespeicherte Sitzung ohne Passwort fortsetzen
+            var resumed = new ClientService();
+            if (await resumed.TryResumeAsync()) OpenMain(resumed);
+            return;
+        }
         StatusText.Text = "Automatische Anmeldung…";
         StatusText.IsVisible = true;
         try

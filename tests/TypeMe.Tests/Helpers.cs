@@ -1,0 +1,121 @@
+/*
+ * What every test shares: HOME in a temporary folder, the Avalonia headless application built on
+ * the real App, the server stand-in from stubs/ (started once, restarted only where a test needs
+ * other options), and small helpers to log in, wait and find controls.
+ */
+using System.Runtime.CompilerServices;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using TypeMe.Core;
+using TypeMe.Desktop.Services;
+using TypeMe.Stub;
+
+[assembly: Avalonia.Headless.AvaloniaTestApplication(typeof(TypeMe.Tests.TestApp))]
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace TypeMe.Tests;
+
+public static class TestApp
+{
+    public static AppBuilder BuildAvaloniaApp() =>
+        AppBuilder.Configure<TypeMe.Desktop.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+
+    [ModuleInitializer]
+    internal static void PointHomeAtTemp() =>
+        Environment.SetEnvironmentVariable("HOME", Directory.CreateTempSubdirectory("typeme-home").FullName);
+}
+
+public static class Stand
+{
+    private static StubServer? _server;
+    public static string Home => Environment.GetEnvironmentVariable("HOME")!;
+    public static string ConfigDir => Path.Combine(Home, ".config", "typeme");
+
+    /// <summary>The plain stand-in with the default users, started once.</summary>
+    public static async Task EnsureAsync() { if (_server == null) await RestartAsync(); }
+
+    /// <summary>A fresh stand-in with these options (and fresh state).</summary>
+    public static async Task RestartAsync(params string[] args)
+    {
+        await StopAsync();
+        _server = await StubServer.StartAsync(args.Contains("--tls")
+            ? [.. args, "--cert", Environment.GetEnvironmentVariable("SSL_CERT_FILE")!] : args);
+    }
+
+    public static async Task StopAsync()
+    {
+        if (_server != null) await _server.StopAsync();
+        _server = null;
+    }
+
+    public static async Task<ClientService> LoginAsync(long tmn)
+    {
+        await EnsureAsync();
+        var client = new ClientService(useTls: false);
+        await client.LoginAsync("localhost", tmn.ToString(), Password(tmn));
+        return client;
+    }
+
+    public static string Password(long tmn) => tmn switch
+    {
+        100001 => "anna123", 100002 => "bernd123", 100003 => "clara123", _ => "",
+    };
+
+    /// <summary>A raw realtime connection for the other side of a conversation.</summary>
+    public static async Task<TmpConnection> ConnectAsync(long tmn, TmStatus status = TmStatus.Online, Action<TmpConnection>? before = null)
+    {
+        await EnsureAsync();
+        var api = new TypeMeApiClient(new Uri("http://localhost:9091"));
+        var login = await api.LoginAsync(tmn.ToString(), Password(tmn));
+        var conn = new TmpConnection("localhost", useTls: false);
+        before?.Invoke(conn);
+        await conn.ConnectAsync(tmn, login.Token, status);
+        return conn;
+    }
+
+    /// <summary>Waits, letting the UI thread run, until the condition holds (at most ten seconds).</summary>
+    public static async Task UntilAsync(Func<bool> condition, string what = "condition")
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(10);
+        while (!condition())
+        {
+            if (DateTime.UtcNow > deadline) throw new TimeoutException("Timed out waiting for " + what);
+            if (Dispatcher.UIThread.CheckAccess()) Dispatcher.UIThread.RunJobs();
+            await Task.Delay(20);
+        }
+    }
+
+    /// <summary>The first value an event hands over, within ten seconds.</summary>
+    public static async Task<T> NextAsync<T>(Action<Action<T>> subscribe, Func<T, bool>? match = null)
+    {
+        var got = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
+        subscribe(v => { if (match?.Invoke(v) ?? true) got.TrySetResult(v); });
+        await UntilAsync(() => got.Task.IsCompleted, typeof(T).Name);
+        return got.Task.Result;
+    }
+
+    public static T Named<T>(this Control w, string name) where T : Control => w.FindControl<T>(name)!;
+
+    public static void Click(this Window w, string content) =>
+        w.GetVisualDescendants().OfType<Button>().First(b => b.Content as string == content)
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    public static string Texts(this Control c) =>
+        string.Join("\n", c.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Inlines?.Count > 0 ? t.Inlines.Text : t.Text));
+
+    /// <summary>Every window the program opened, in order.</summary>
+    public static readonly List<Window> Opened = new();
+    static Stand() => Window.WindowOpenedEvent.AddClassHandler<Window>((w, _) => Opened.Add(w));
+
+    /// <summary>Records every report at once, in order.</summary>
+    public sealed class Recorder : IProgress<double>
+    {
+        public readonly List<double> Values = new();
+        public void Report(double value) { lock (Values) Values.Add(value); }
+    }
+}
