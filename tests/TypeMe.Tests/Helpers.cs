@@ -105,6 +105,19 @@ public static class Stand
         w.GetVisualDescendants().OfType<Button>().First(b => b.Content as string == content)
             .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
+    /// <summary>Clicks an entry of a contact row's context menu in the contact list.</summary>
+    public static void RowMenu(this Window list, string nick, string header)
+    {
+        var row = list.GetVisualDescendants().OfType<Border>()
+            .First(b => b.Name == "Row" && b.DataContext is TypeMe.Desktop.Views.ContactListWindow.ContactRow r && r.Nick == nick);
+        row.ContextMenu!.Open(row);
+        row.ContextMenu.Items.OfType<MenuItem>().First(i => (string?)i.Header == header)
+            .RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        row.ContextMenu.Close();
+    }
+
+    public static T Last<T>() where T : Window => Opened.OfType<T>().Last();
+
     public static string Texts(this Control c) =>
         string.Join("\n", c.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Inlines?.Count > 0 ? t.Inlines.Text : t.Text));
 
