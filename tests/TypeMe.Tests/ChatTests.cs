@@ -55,6 +55,35 @@ public class ChatTests
     }
 
     [AvaloniaFact]
+    public async Task Sounds_play_for_online_contacts_messages_and_keys_unless_switched_off()
+    {
+        await Stand.RestartAsync();
+        var log = Stand.FakeCommand("paplay");
+        var anna = await Stand.LoginAsync(100001);
+        var list = new ContactListWindow(anna);
+        list.Show();
+        var bernd = await Stand.ConnectAsync(100002);
+        await Stand.UntilAsync(() => Stand.ReadLog(log).Contains("online.wav"), "the online sound");
+        await bernd.SendMessageAsync(100001, "Hallo");
+        await Stand.UntilAsync(() => Stand.ReadLog(log).Contains("uhoh.wav"), "the incoming sound");
+        var input = Stand.Last<ChatWindow>().Named<TextBox>("InputBox");
+        Key(input, Avalonia.Input.Key.A);
+        await Stand.UntilAsync(() => Stand.ReadLog(log).Contains("type.wav"), "the key click");
+        Assert.Equal(444, new FileInfo(Path.Combine(Stand.Home, ".cache", "typeme", "sounds", "type.wav")).Length);
+
+        list.Click("🔊 an");
+        await Task.Delay(300);
+        var before = Stand.ReadLog(log);
+        Key(input, Avalonia.Input.Key.B);
+        await bernd.SendMessageAsync(100001, "Still?");
+        await Stand.UntilAsync(() => anna.HistoryFor(100002)[^1].Text == "Still?");
+        await Task.Delay(300);
+        Assert.Equal(before, Stand.ReadLog(log));
+        list.Close();
+        await bernd.DisposeAsync();
+    }
+
+    [AvaloniaFact]
     public async Task Accepted_offer_lands_in_downloads_and_a_declined_one_goes()
     {
         await Stand.EnsureAsync();

@@ -43,6 +43,8 @@ public class DialogTests
             Assert.Equal(accept, bernd.Contacts.Single(c => c.Tmn == 100003).Authorized);
         }
         await Stand.UntilAsync(() => clara.Contacts.Any(c => c.Tmn == 100002 && c.Authorized), "Bernd in Clara's list");
+        await bernd.Connection.AddContactAsync(999);
+        await Stand.UntilAsync(() => berndList.Named<TextBlock>("FooterText").Text == "TMN 999 nicht gefunden.", "the error");
         owner.Close();
         claraList.Close();
         berndList.Close();

@@ -121,6 +121,18 @@ public static class Stand
     public static string Texts(this Control c) =>
         string.Join("\n", c.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Inlines?.Count > 0 ? t.Inlines.Text : t.Text));
 
+    /// <summary>Puts a command first on PATH that only notes its last argument; returns its log.</summary>
+    public static string FakeCommand(string name)
+    {
+        var dir = Directory.CreateTempSubdirectory("typeme-bin").FullName;
+        File.WriteAllText(Path.Combine(dir, name), "#!/bin/sh\nfor a; do last=$a; done\necho \"$last\" >> \"$0.log\"\n");
+        File.SetUnixFileMode(Path.Combine(dir, name), (UnixFileMode)0b111_101_101);
+        Environment.SetEnvironmentVariable("PATH", dir + ":" + Environment.GetEnvironmentVariable("PATH"));
+        return Path.Combine(dir, name + ".log");
+    }
+
+    public static string ReadLog(string log) => File.Exists(log) ? File.ReadAllText(log) : "";
+
     /// <summary>Every window the program opened, in order.</summary>
     public static readonly List<Window> Opened = new();
     static Stand() => Window.WindowOpenedEvent.AddClassHandler<Window>((w, _) => Opened.Add(w));

@@ -35,6 +35,21 @@ public class LoginTests
     }
 
     [AvaloniaFact]
+    public async Task Website_button_opens_the_registration_page_through_xdg_open()
+    {
+        var log = Stand.FakeCommand("xdg-open");
+        new SessionStore().Clear();
+        var w = new LoginWindow();
+        w.Show();
+        w.Click("typeme.example öffnen");
+        w.Named<TextBox>("ServerBox").Text = "chat.example";
+        w.Click("typeme.example öffnen");
+        await Stand.UntilAsync(() => Stand.ReadLog(log).Split('\n').Length > 2, "xdg-open");
+        Assert.Equal("https://typeme.example\nhttp://chat.example:9090\n", Stand.ReadLog(log));
+        w.Close();
+    }
+
+    [AvaloniaFact]
     public async Task Insecure_accepts_the_self_signed_certificate_that_a_plain_tls_login_refuses()
     {
         await Stand.RestartAsync("--tls");
