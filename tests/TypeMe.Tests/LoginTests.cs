@@ -35,6 +35,15 @@ public class LoginTests
     }
 
     [AvaloniaFact]
+    public void The_desktop_start_opens_the_login_window()
+    {
+        new SessionStore().Clear();
+        using var lifetime = new Avalonia.Controls.ApplicationLifetimes.ClassicDesktopStyleApplicationLifetime();
+        new TypeMe.Desktop.App { ApplicationLifetime = lifetime }.OnFrameworkInitializationCompleted();
+        Assert.IsType<LoginWindow>(lifetime.MainWindow);
+    }
+
+    [AvaloniaFact]
     public async Task Website_button_opens_the_registration_page_through_xdg_open()
     {
         var log = Stand.FakeCommand("xdg-open");
