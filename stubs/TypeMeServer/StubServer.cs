@@ -405,10 +405,10 @@ public sealed class StubServer
             case "msg":
             {
                 var to = L("to");
-                var delivered = _users.ContainsKey(to) && !Ignores(to, me) && _online.ContainsKey(to);
-                if (_users.ContainsKey(to) && !Ignores(to, me))
+                var reaches = _users.ContainsKey(to) && !Ignores(to, me);
+                if (reaches)
                     SendTo(to, new { type = "msg", from = me, fromNick = user!.Nick, text = S("text"), style = msg["style"]?.DeepClone(), ts = Now() }, keep: true);
-                Send(s, new { type = "msg-ack", to, delivered });
+                Send(s, new { type = "msg-ack", to, delivered = reaches && _online.ContainsKey(to) });
                 break;
             }
 

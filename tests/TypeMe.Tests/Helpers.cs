@@ -42,15 +42,9 @@ public static class Stand
     /// <summary>A fresh stand-in with these options (and fresh state).</summary>
     public static async Task RestartAsync(params string[] args)
     {
-        await StopAsync();
+        if (_server != null) await _server.StopAsync();
         _server = await StubServer.StartAsync(args.Contains("--tls")
             ? [.. args, "--cert", Environment.GetEnvironmentVariable("SSL_CERT_FILE")!] : args);
-    }
-
-    public static async Task StopAsync()
-    {
-        if (_server != null) await _server.StopAsync();
-        _server = null;
     }
 
     public static async Task<ClientService> LoginAsync(long tmn)
