@@ -103,13 +103,15 @@ public class ContactListTests
             File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "users.json")))!;
         var data = Path.GetTempFileName();
         File.WriteAllText(data, JsonSerializer.Serialize(users).Replace("1985-11-02", DateTime.Now.ToString("1985-MM-dd")));
-        await Stand.RestartAsync("--data", data);
+        await Stand.RestartAsync("--tls", "--data", data);
         try
         {
-            var anna = await Stand.LoginAsync(100001);
+            // Over TLS (the default) the roster comes in after the window is built.
+            var anna = new ClientService();
+            await anna.LoginAsync("localhost", "100001", "anna123");
             var w = new ContactListWindow(anna);
             w.Show();
-            await Stand.UntilAsync(() => Row(w, "Bernd").Flower == "🎂", "the cake");
+            await Stand.UntilAsync(() => Groups(w).SelectMany(g => g.Contacts).Any(r => r.Nick == "Bernd" && r.Flower == "🎂"), "the cake");
             Assert.Equal("🎂 Bernd hat heute Geburtstag!", w.Named<TextBlock>("FooterText").Text);
             w.Close();
         }

@@ -17,6 +17,7 @@ using TypeMe.Stub;
 
 [assembly: Avalonia.Headless.AvaloniaTestApplication(typeof(TypeMe.Tests.TestApp))]
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+[assembly: TypeMe.Tests.LetConnectionsEnd]
 
 namespace TypeMe.Tests;
 
@@ -28,6 +29,21 @@ public static class TestApp
     [ModuleInitializer]
     internal static void PointHomeAtTemp() =>
         Environment.SetEnvironmentVariable("HOME", Directory.CreateTempSubdirectory("typeme-home").FullName);
+}
+
+/// <summary>
+/// After each window test, runs the UI thread a little longer: a connection that the test closed ends
+/// its read loop a moment later and asks for the dispatcher, which must not happen while the headless
+/// session builds the next test's dispatcher (that test would get one that can't run).
+/// </summary>
+public sealed class LetConnectionsEndAttribute : Xunit.Sdk.BeforeAfterTestAttribute
+{
+    public override void After(System.Reflection.MethodInfo test)
+    {
+        if (!test.IsDefined(typeof(Avalonia.Headless.XUnit.AvaloniaFactAttribute), false)) return;
+        for (var until = DateTime.UtcNow.AddMilliseconds(300); DateTime.UtcNow < until; Thread.Sleep(10))
+            Dispatcher.UIThread.RunJobs();
+    }
 }
 
 public static class Stand

@@ -53,8 +53,12 @@ public class LoginTests
         w.Click("typeme.example öffnen");
         w.Named<TextBox>("ServerBox").Text = "chat.example";
         w.Click("typeme.example öffnen");
-        await Stand.UntilAsync(() => Stand.ReadLog(log).Split('\n').Length > 2, "xdg-open");
-        Assert.Equal("https://typeme.example\nhttp://chat.example:9090\n", Stand.ReadLog(log));
+        w.Named<TextBox>("ServerBox").Text = "localhost:plain";
+        w.Click("typeme.example öffnen");
+        await Stand.UntilAsync(() => Stand.ReadLog(log).Split('\n').Length > 3, "xdg-open");
+        // The three xdg-open processes may finish in any order.
+        Assert.Equal(["http://chat.example:9090", "http://localhost:9090", "https://typeme.example"],
+            Stand.ReadLog(log).Split('\n', StringSplitOptions.RemoveEmptyEntries).Order());
         w.Close();
     }
 

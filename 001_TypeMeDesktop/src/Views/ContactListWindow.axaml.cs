@@ -81,8 +81,11 @@ public partial class ContactListWindow : Window
         _client.ConnectionStateChanged += state => FooterText.Text = state;
         _client.Reconnected += () => FooterText.Text = "Wieder verbunden ✽";
         Closed += OnClosed;
-        // Not awaited. CheckBirthdays catches its own exceptions.
-        _ = CheckBirthdays();
+        // Not awaited. CheckBirthdays catches its own exceptions. While the roster has not come in
+        // yet, the check waits for the first contact change and then runs once.
+        void CheckBirthdaysOnce() { _client.ContactsChanged -= CheckBirthdaysOnce; _ = CheckBirthdays(); }
+        if (_client.Contacts.Count > 0) _ = CheckBirthdays();
+        else _client.ContactsChanged += CheckBirthdaysOnce;
     }
 
     /// <summary>

@@ -91,10 +91,13 @@ public partial class LoginWindow : Window
 
     private void OnOpenWebsite(object? sender, RoutedEventArgs e)
     {
-        // Website baut sich aus dem eingegebenen Server ab (Standard: feste URL)
+        // Website baut sich aus dem eingegebenen Server ohne ":plain"/":insecure" ab
+        // (Standard: feste URL)
         try
         {
             var server = ServerBox.Text?.Trim();
+            if (server?.EndsWith(":plain") == true) server = server[..^6];
+            else if (server?.EndsWith(":insecure") == true) server = server[..^9];
             var url = string.IsNullOrWhiteSpace(server) ||
                       server.StartsWith("typeme.example")
                 ? "https://typeme.example"
