@@ -44,7 +44,7 @@ public static class TmStatusExtensions
     {
         TmStatus.Online => "Online",
         TmStatus.FreeChat => "Bereit zum Chatten",
-        TmStatus.Away => "Away",
+        TmStatus.Away => "Abwesend",
         TmStatus.NA => "Nicht da",
         TmStatus.Dnd => "Bitte nicht stören",
         TmStatus.Occupied => "Beschäftigt",

@@ -114,7 +114,11 @@ public sealed class TmpConnection : IAsyncDisposable
                 JsonDocument doc;
                 try { doc = JsonDocument.Parse(line); }
                 catch { continue; }
-                using (doc) Dispatch(doc.RootElement);
+                // A message the client can't read, or a handler that throws, costs only that
+                // message, like a malformed line; the loop reads on.
+                using (doc)
+                    try { Dispatch(doc.RootElement); }
+                    catch { }
             }
         }
         catch { }

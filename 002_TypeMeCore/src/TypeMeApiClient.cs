@@ -198,8 +198,9 @@ public sealed class TypeMeApiClient
         using var request = new HttpRequestMessage(HttpMethod.Get, $"/api/v1/files/{fileId}?ticket={Uri.EscapeDataString(ticket)}");
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
         // ResponseHeadersRead returns as soon as the headers arrive, so the body is copied in
-        // chunks instead of being buffered in memory first.
-        var response = await _http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, ct);
+        // chunks instead of being buffered in memory first; disposing the response hands its
+        // connection back, also when an error status throws below.
+        using var response = await _http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, ct);
         // The status is checked before File.Create runs, so an error reply leaves targetPath
         // untouched. A 410 Gone status means the file has expired.
         if (!response.IsSuccessStatusCode) throw new TypeMeException(response.StatusCode == System.Net.HttpStatusCode.Gone ? "Datei ist abgelaufen." : $"Download fehlgeschlagen ({(int)response.StatusCode}).");

@@ -111,6 +111,7 @@ public class RealtimeTests
         var message = Stand.NextAsync<ChatMessage>(h => bernd.OnMessage += h);
         var ack = Stand.NextAsync<(long, bool)>(h => anna.OnMessageAck += (to, d) => h((to, d)));
         var typing = Stand.NextAsync<(long, bool)>(h => bernd.OnTyping += (from, stop) => h((from, stop)));
+        bernd.OnTyping += (_, _) => throw new InvalidOperationException("a failing handler loses only its own message");
         await anna.SendTypingAsync(100002, stop: true);
         await anna.SendMessageAsync(100002, "Hallo :)", style);
         var m = await message;
@@ -199,7 +200,7 @@ public class StatusTests
         Assert.Equal(TmStatus.Offline, TmStatusExtensions.FromWire("Online"));
         Assert.Equal(TmStatus.Offline, TmStatusExtensions.FromWire("busy"));
         Assert.Equal(TmStatus.Offline, TmStatusExtensions.FromWire(null!));
-        Assert.Equal(["Offline", "Online", "Bereit zum Chatten", "Away", "Nicht da", "Bitte nicht stören", "Beschäftigt", "Unsichtbar"],
+        Assert.Equal(["Offline", "Online", "Bereit zum Chatten", "Abwesend", "Nicht da", "Bitte nicht stören", "Beschäftigt", "Unsichtbar"],
             Enum.GetValues<TmStatus>().Select(s => s.DisplayName()));
     }
 }

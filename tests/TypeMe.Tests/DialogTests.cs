@@ -110,19 +110,28 @@ public class DialogTests
         await bernd.SendRoomMessageAsync("#general", "Moin");
         await Stand.UntilAsync(() => w.Named<StackPanel>("ChatPanel").Texts().Contains("Bernd: Moin"));
 
-        w.Click("Neuer Raum…");
-        await Stand.UntilAsync(() => Stand.Opened.LastOrDefault() is InputDialog { IsVisible: true });
-        Stand.Last<InputDialog>().Named<TextBox>("InputBox").Text = "#zocken";
-        Stand.Last<InputDialog>().Click("OK");
-        await Stand.UntilAsync(() => w.Named<TextBlock>("RoomTitle").Text == "#zocken", "#zocken");
+        async Task Open(string room)
+        {
+            w.Click("Neuer Raum…");
+            await Stand.UntilAsync(() => Stand.Opened.LastOrDefault() is InputDialog { IsVisible: true });
+            Stand.Last<InputDialog>().Named<TextBox>("InputBox").Text = room;
+            Stand.Last<InputDialog>().Click("OK");
+            await Stand.UntilAsync(() => w.Named<TextBlock>("RoomTitle").Text == room, room);
+        }
+        await Open("#zocken");
         var rooms = (IList<string>)w.Named<ListBox>("RoomList").ItemsSource!;
         w.Click("Aktualisieren");
         Assert.Equal(["#general", "#zocken"], rooms);
         w.Click("Raum verlassen");
         await Stand.UntilAsync(() => w.Named<TextBlock>("RoomTitle").Text == "#general");
         Assert.Equal(["#general"], rooms);
-        w.Close();
+        // Without a connection, leaving tells of the failure and keeps the room.
+        await Open("#skat");
         await anna.ShutdownAsync();
+        w.Click("Raum verlassen");
+        await Stand.UntilAsync(() => w.Named<TextBlock>("RoomTitle").Text!.StartsWith("#skat — Fehler: "), "the error");
+        Assert.Contains("#skat", rooms);
+        w.Close();
         await bernd.DisposeAsync();
     }
 
@@ -146,11 +155,15 @@ public class DialogTests
         await anna.ShutdownAsync();
         await bernd.DisposeAsync();
 
-        var file = Path.Combine(Stand.Home, ".local", "share", "typeme", "history", "100002.jsonl");
+        var file = Path.Combine(Stand.Home, ".local", "share", "typeme", "history", "100001", "100002.jsonl");
         await Stand.UntilAsync(() => File.ReadAllText(file).Contains("Antwort " + word), "the history file");
         var again = await Stand.LoginAsync(100001);
         Assert.Equal(["Frage " + word, "Antwort " + word], again.HistoryFor(100002).TakeLast(2).Select(m => m.Text));
         await again.ShutdownAsync();
+        // Another account on the same machine sees none of it.
+        var clara = await Stand.LoginAsync(100003);
+        Assert.DoesNotContain(clara.HistoryFor(100002), m => m.Text.EndsWith(word));
+        await clara.ShutdownAsync();
     }
 
     [AvaloniaFact]

@@ -146,6 +146,15 @@ public class LoginTests
         await Stand.RestartAsync();
         await Stand.UntilAsync(() => footer.Text == "Wieder verbunden ✽", "the reconnect");
         Assert.Equal(2, client.Contacts.Count);
+
+        // Dropped for a login elsewhere, with its token revoked, it retries one attempt at a time.
+        var tries = 0;
+        client.ConnectionStateChanged += s => tries += s == "Verbinde…" ? 1 : 0;
+        await client.Api.LogoutAsync(client.Token);
+        var other = await Stand.ConnectAsync(100001);
+        await Task.Delay(3500);
+        Assert.InRange(tries, 1, 3);
         list.Close();
+        await other.DisposeAsync();
     }
 }

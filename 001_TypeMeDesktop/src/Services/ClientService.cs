@@ -130,9 +130,10 @@ public sealed class ClientService
         conn.OnDisconnected += () => Ui(() =>
         {
             Disconnected?.Invoke();
-            // Only unplanned drops reconnect; ShutdownAsync sets the flag first, so closing the
-            // window does not start the loop.
-            if (!_intentionalDisconnect) StartReconnectLoop();
+            // Only unplanned drops of the connection in use reconnect; ShutdownAsync sets the flag
+            // first, so closing the window does not start the loop, and a fresh connection that
+            // failed inside the loop does not start another one.
+            if (!_intentionalDisconnect && conn == Connection) StartReconnectLoop();
         });
 
         return conn;
@@ -227,12 +228,13 @@ public sealed class ClientService
             while (!ct.IsCancellationRequested)
             {
                 Ui(() => ConnectionStateChanged?.Invoke("Verbinde…"));
+                TmpConnection? fresh = null;
                 try
                 {
                     await Task.Delay(delayMs, ct);
                     // The new connection must connect before it replaces Connection, so callers
-                    // keep using the old object until then.
-                    var fresh = BuildConnection(ServerHost);
+                    // keep using the old object until then; one that fails is disposed.
+                    fresh = BuildConnection(ServerHost);
                     await fresh.ConnectAsync(Tmn, Token, Status, ct);
                     var old = Connection;
                     Connection = fresh;
@@ -242,9 +244,10 @@ public sealed class ClientService
                     Ui(() => { ConnectionStateChanged?.Invoke("Verbunden"); Reconnected?.Invoke(); });
                     return;
                 }
-                catch (OperationCanceledException) { return; }
+                catch (OperationCanceledException) { if (fresh != null) await fresh.DisposeAsync(); return; }
                 catch
                 {
+                    if (fresh != null) await fresh.DisposeAsync();
                     delayMs = Math.Min(delayMs * 2, 30000);
                 }
             }
@@ -300,13 +303,17 @@ public sealed class ClientService
         _history.TryGetValue(tmn, out var l) ? l : Array.Empty<ChatMessage>();
 
     /// <summary>
-    /// For a profile folder /home/u this is /home/u/.local/share/typeme/history, holding files such
-    /// as 12345.jsonl.
+    /// For a profile folder /home/u and the own TMN 100001 this is
+    /// /home/u/.local/share/typeme/history/100001, holding files such as 12345.jsonl, so accounts
+    /// on one machine keep their conversations apart.
     /// </summary>
-    private static string HistoryDir =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".local", "share", "typeme", "history");
+    private string HistoryDir =>
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".local", "share", "typeme", "history", Tmn.ToString());
 
-    private static string HistoryFile(long tmn) => Path.Combine(HistoryDir, $"{tmn}.jsonl");
+    private string HistoryFile(long tmn) => Path.Combine(HistoryDir, $"{tmn}.jsonl");
+
+    /// <summary>Taken around each append, so lines written at the same time don't collide.</summary>
+    private static readonly object HistoryWriteLock = new();
 
     private void PersistHistoryLine(long key, ChatMessage m)
     {
@@ -324,7 +331,7 @@ public sealed class ClientService
                 // timestamp is stored in UTC and turned back into local time on load.
                 var entry = new { from = m.From, fromNick = m.FromNick, text = m.Text, ts = m.Timestamp.ToUniversalTime(), offline = m.Offline };
                 var line = JsonSerializer.Serialize(entry) + "\n";
-                File.AppendAllText(HistoryFile(key), line);
+                lock (HistoryWriteLock) File.AppendAllText(HistoryFile(key), line);
                 try { File.SetUnixFileMode(HistoryFile(key), UnixFileMode.UserRead | UnixFileMode.UserWrite); } catch { }
             }
             catch { /* history is best-effort */ }

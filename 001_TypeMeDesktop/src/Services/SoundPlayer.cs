@@ -60,11 +60,11 @@ public sealed class SoundPlayer
                 var player = FindPlayer();
                 if (player is null) return;
 
-                // paplay and aplay receive only the file path; any other player, here ffplay, gets
-                // -q before it.
+                // paplay and aplay receive only the file path; any other player, here ffplay, is
+                // told to open no window, to exit at the end and to print nothing.
                 string[] args = player.Contains("paplay") || player.Contains("aplay")
                     ? new[] { wavPath }
-                    : new[] { "-q", wavPath };
+                    : new[] { "-nodisp", "-autoexit", "-loglevel", "quiet", wavPath };
 
                 var psi = new ProcessStartInfo(player, args)
                 {
@@ -96,8 +96,11 @@ public sealed class SoundPlayer
 
             var uri = new Uri($"avares://typeme/Assets/sounds/{assetName}");
             using var src = AssetLoader.Open(uri);
-            using var dst = File.Create(destPath);
-            src.CopyTo(dst);
+            // The copy goes to a file of its own and takes the asset's name only when complete, so
+            // neither a sound played at the same time nor a later run finds half a file.
+            var partPath = Path.Combine(_cacheDir, Path.GetRandomFileName());
+            using (var dst = File.Create(partPath)) src.CopyTo(dst);
+            File.Move(partPath, destPath, overwrite: true);
             return destPath;
         }
         catch { return null; }

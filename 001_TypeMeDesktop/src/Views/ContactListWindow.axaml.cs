@@ -381,12 +381,12 @@ public partial class ContactListWindow : Window
         if (idx < 0 || idx >= map.Length) return;
         try
         {
-            // Failures are swallowed, so the box can show a status the server never accepted while
-            // the footer stays unchanged.
+            // A failure is told in the footer; the box keeps the choice, which the client announces
+            // again at its next connect.
             await _client.SetStatusAsync(map[idx]);
             FooterText.Text = "Status: " + map[idx].DisplayName();
         }
-        catch { }
+        catch (Exception ex) { FooterText.Text = "Status nicht gesetzt: " + ex.Message; }
     }
 
     private async void OnAddContact(object? sender, RoutedEventArgs e) =>

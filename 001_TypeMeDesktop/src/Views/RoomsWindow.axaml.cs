@@ -46,8 +46,9 @@ public partial class RoomsWindow : Window
         RoomList.ItemsSource = _rooms;
 
         _client.RoomMessageReceived += OnRoomMessage;
-        _client.Connection.OnRoomJoined += OnJoined;
-        _client.Connection.OnRoomUserJoined += (room, tmn, nick) => Dispatcher.UIThread.Post(() =>
+        // The handlers are kept so that closing the window takes them off this connection again.
+        var connection = _client.Connection;
+        Action<string, long, string> userJoined = (room, tmn, nick) => Dispatcher.UIThread.Post(() =>
         {
             if (!_members.TryGetValue(room, out var l)) _members[room] = l = new();
             // A repeated join event for the same Tmn is ignored, so a user appears only once in
@@ -55,19 +56,26 @@ public partial class RoomsWindow : Window
             if (!l.Any(u => u.Tmn == tmn)) l.Add((tmn, nick));
             if (room == _activeRoom) UpdateUsers();
         });
-        _client.Connection.OnRoomUserLeft += (room, tmn) => Dispatcher.UIThread.Post(() =>
+        Action<string, long> userLeft = (room, tmn) => Dispatcher.UIThread.Post(() =>
         {
             if (_members.TryGetValue(room, out var l)) l.RemoveAll(u => u.Tmn == tmn);
             if (room == _activeRoom) UpdateUsers();
         });
-        _client.Connection.OnRoomList += list => Dispatcher.UIThread.Post(() =>
+        Action<IReadOnlyList<(string name, int users)>> roomList = list => Dispatcher.UIThread.Post(() =>
         {
             // Rooms are only ever added from the server list, never removed; the second tuple
             // value is not used.
             foreach (var (room, _) in list)
                 if (!_rooms.Contains(room)) _rooms.Add(room);
         });
-        Closed += (_, _) => _client.RoomMessageReceived -= OnRoomMessage;
+        connection.OnRoomJoined += OnJoined; connection.OnRoomUserJoined += userJoined;
+        connection.OnRoomUserLeft += userLeft; connection.OnRoomList += roomList;
+        Closed += (_, _) =>
+        {
+            _client.RoomMessageReceived -= OnRoomMessage;
+            connection.OnRoomJoined -= OnJoined; connection.OnRoomUserJoined -= userJoined;
+            connection.OnRoomUserLeft -= userLeft; connection.OnRoomList -= roomList;
+        };
 
         // #general immer auf
         if (!_joined.Contains("#general")) JoinRoom("#general");
@@ -78,7 +86,8 @@ public partial class RoomsWindow : Window
     {
         // Already joined rooms are only switched to, with no server request.
         if (_joined.Contains(room)) { SelectRoom(room); return; }
-        await _client.Connection.JoinRoomAsync(room);
+        try { await _client.Connection.JoinRoomAsync(room); }
+        catch (Exception ex) { RoomTitle.Text = $"{room} — Fehler: {ex.Message}"; }
         // weiterer Ablauf in OnJoined (Event vom Server kommt dann)
     }
 
@@ -189,9 +198,10 @@ public partial class RoomsWindow : Window
     {
         if (_activeRoom == null) return;
         var room = _activeRoom;
-        await _client.Connection.LeaveRoomAsync(room);
-        // Local state changes only after the server call returns; history and members stay stored,
-        // so rejoining replays the old chat.
+        try { await _client.Connection.LeaveRoomAsync(room); }
+        catch (Exception ex) { RoomTitle.Text = $"{room} — Fehler: {ex.Message}"; return; }
+        // Local state changes only after the server call returns, and not when it fails; history
+        // and members stay stored, so rejoining replays the old chat.
         _joined.Remove(room);
         _rooms.Remove(room);
         SelectRoom("#general");
