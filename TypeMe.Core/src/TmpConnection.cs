@@ -351,7 +351,7 @@ public sealed class TmpConnection : IAsyncDisposable
     public Task UpdateContactAsync(long tmn, string group) =>
         SendRawAsync(new { type = "update-contact", tmn, group });
 
-    public Task SendRawIgnoreAsync(long tmn, bool remove) =>
+    public Task SendIgnoreAsync(long tmn, bool remove) =>
         SendRawAsync(new { type = "ignore", tmn, remove });
 
     public Task SendFileOfferAsync(long to, string fileId) =>

@@ -282,7 +282,7 @@ public partial class ContactListWindow : Window
             // Reads the current state from local settings, and the server call receives that flag
             // before the local set is flipped.
             var ignored = _settings.IgnoredTmns.Contains(row.Tmn);
-            await _client.Connection.SendRawIgnoreAsync(row.Tmn, ignored);
+            await _client.Connection.SendIgnoreAsync(row.Tmn, ignored);
             if (ignored)
             {
                 _settings.IgnoredTmns.Remove(row.Tmn);
