@@ -28,7 +28,7 @@ public class DialogTests
             add.Click("Hinzufügen");
             Assert.Equal("Bitte eine gültige TMN eingeben.", add.Named<TextBlock>("ErrorText").Text);
             add.Named<TextBox>("TmnBox").Text = "100003";
-            add.Named<TextBox>("TextBox").Text = "Nimm mich auf";
+            add.Named<TextBox>("MessageBox").Text = "Nimm mich auf";
             var dialogs = Stand.Opened.OfType<AuthRequestDialog>().Count();
             add.Click("Hinzufügen");
             await shown;

@@ -36,7 +36,7 @@ public partial class AddContactDialog : Window
 
         try
         {
-            await _client.Connection.AddContactAsync(tmn, TextBox.Text?.Trim());
+            await _client.Connection.AddContactAsync(tmn, MessageBox.Text?.Trim());
             Close();
         }
         catch (Exception ex)
