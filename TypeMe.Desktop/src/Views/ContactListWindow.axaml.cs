@@ -249,17 +249,13 @@ public partial class ContactListWindow : Window
 
     private void OnAuthRequest(AuthRequest request)
     {
-        var dlg = new AuthRequestDialog(_client, request);
-        dlg.Show(this);
+        new AuthRequestDialog(_client, request).Show(this);
     }
 
     private void OnRowDetails(object? sender, RoutedEventArgs e)
     {
         if ((sender as MenuItem)?.DataContext is ContactRow row)
-        {
-            var dlg = new UserDetailsDialog(_client, row.Tmn);
-            dlg.Show(this);
-        }
+            new UserDetailsDialog(_client, row.Tmn).Show(this);
     }
 
     private async void OnRowMoveGroup(object? sender, RoutedEventArgs e)
@@ -365,8 +361,7 @@ public partial class ContactListWindow : Window
         {
             // Passes OpenChat as the callback, so chats started from the floating window share the
             // same one-window-per-contact dictionary.
-            var fw = new FloatingContactWindow(_client, row.Tmn, row.Nick, OpenChat);
-            fw.Show();
+            new FloatingContactWindow(_client, row.Tmn, row.Nick, OpenChat).Show();
         }
     }
 

@@ -61,13 +61,13 @@ public partial class SearchDialog : Window
 
     private async void OnAddResult(object? sender, RoutedEventArgs e)
     {
-        if (sender is not Button { DataContext: ResultRow row }) return;
+        if (sender is not Button { DataContext: ResultRow row } button) return;
         try
         {
             await _client.Connection.AddContactAsync(row.Tmn, "Hallo! Gefunden über die TypeMe-Suche.");
             // The button is disabled only after success, so a failed request can be retried.
             StatusText.Text = row.Nick + " wurde angefragt.";
-            ((Button)sender!).IsEnabled = false;
+            button.IsEnabled = false;
         }
         catch (Exception ex) { StatusText.Text = ex.Message; }
     }
