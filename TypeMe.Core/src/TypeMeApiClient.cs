@@ -40,9 +40,9 @@ public sealed class TypeMeApiClient
             var body = await response.Content.ReadAsStringAsync(ct);
             throw new TypeMeException(response.StatusCode switch
             {
-                System.Net.HttpStatusCode.Unauthorized => "Login-Daten ungültig.",
-                System.Net.HttpStatusCode.Forbidden when body.Contains("not confirmed") => "E-Mail-Adresse noch nicht bestätigt.",
-                System.Net.HttpStatusCode.Forbidden => "Konto ist gesperrt.",
+                HttpStatusCode.Unauthorized => "Login-Daten ungültig.",
+                HttpStatusCode.Forbidden when body.Contains("not confirmed") => "E-Mail-Adresse noch nicht bestätigt.",
+                HttpStatusCode.Forbidden => "Konto ist gesperrt.",
                 _ => $"Login fehlgeschlagen ({(int)response.StatusCode}).",
             });
         }
@@ -203,7 +203,7 @@ public sealed class TypeMeApiClient
         using var response = await _http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, ct);
         // The status is checked before File.Create runs, so an error reply leaves targetPath
         // untouched. A 410 Gone status means the file has expired.
-        if (!response.IsSuccessStatusCode) throw new TypeMeException(response.StatusCode == System.Net.HttpStatusCode.Gone ? "Datei ist abgelaufen." : $"Download fehlgeschlagen ({(int)response.StatusCode}).");
+        if (!response.IsSuccessStatusCode) throw new TypeMeException(response.StatusCode == HttpStatusCode.Gone ? "Datei ist abgelaufen." : $"Download fehlgeschlagen ({(int)response.StatusCode}).");
         // Without a Content-Length header, total is 0 and no progress is reported.
         var total = response.Content.Headers.ContentLength ?? 0;
         await using var input = await response.Content.ReadAsStreamAsync(ct);

@@ -160,7 +160,7 @@ public partial class ContactListWindow : Window
 
         // A null, empty or whitespace group falls into "General". Groups are then sorted by name.
         var grouped = _client.Contacts
-            .GroupBy(c => string.IsNullOrWhiteSpace(c.Group) ? "General" : c.Group!)
+            .GroupBy(c => string.IsNullOrWhiteSpace(c.Group) ? "General" : c.Group)
             .OrderBy(g => g.Key);
         // Each rebuild replaces every group and row object instead of updating the existing ones.
         _groups.Clear();
@@ -427,5 +427,5 @@ public partial class ContactListWindow : Window
     /// </summary>
     public sealed record ContactGroup(
         string Name,
-        System.Collections.ObjectModel.ObservableCollection<ContactRow> Contacts);
+        ObservableCollection<ContactRow> Contacts);
 }

@@ -72,7 +72,7 @@ public partial class HistoryWindow : Window
         if (string.IsNullOrEmpty(q)) { ShowRecent(); return; }
         var results = _client.SearchHistory(q);
         ResultPanel.Children.Clear();
-        foreach (var (partner, m) in results.OrderBy(x => x.Item2.Timestamp))
+        foreach (var (partner, m) in results.OrderBy(x => x.message.Timestamp))
         {
             // Partners missing from the contact list are shown by their number.
             var nick = _client.Contacts.FirstOrDefault(c => c.Tmn == partner)?.Nick ?? partner.ToString();

@@ -17,7 +17,7 @@ public partial class LoginWindow : Window
     private async void OnOpened(object? sender, EventArgs e)
     {
         // Auto-login, wie der Android-Client
-        if (!TypeMe.Desktop.Services.AutoLogin.TryLoad(out var s))
+        if (!AutoLogin.TryLoad(out var s))
         {
             // Ohne Auto-Login die gespeicherte Sitzung ohne Passwort fortsetzen
             var resumed = new ClientService();
@@ -29,7 +29,7 @@ public partial class LoginWindow : Window
         try
         {
             TypeMe.Desktop.UI.Theme.C64 = TypeMe.Desktop.UI.Theme.IsDarkTheme(s.Theme);
-            var client = new TypeMe.Desktop.Services.ClientService(s.Encrypt, s.AcceptInvalidCerts, s.UserAgent);
+            var client = new ClientService(s.Encrypt, s.AcceptInvalidCerts, s.UserAgent);
             await client.LoginAsync(s.Server, s.Login, s.Password, s.StoreTicket);
             OpenMain(client);
         }

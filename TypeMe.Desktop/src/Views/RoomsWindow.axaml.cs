@@ -155,7 +155,7 @@ public partial class RoomsWindow : Window
         // Own nick is drawn blue and others green; the message text goes through Emoticons.Apply.
         tb.Inlines?.Add(new Avalonia.Controls.Documents.Run($"{rm.FromNick}: ")
         {
-            FontWeight = Avalonia.Media.FontWeight.Bold,
+            FontWeight = FontWeight.Bold,
             Foreground = new SolidColorBrush(Color.Parse(mine ? "#1A3FBF" : "#2FAE4E"))
         });
         tb.Inlines?.Add(new Avalonia.Controls.Documents.Run(Emoticons.Apply(rm.Text)));
